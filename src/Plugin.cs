@@ -36,10 +36,10 @@ public sealed class Plugin : BaseUnityPlugin
         NotifyIntercept = Config.Bind("General", "NotifyIntercept", true, "拦截其他玩家召唤直升机时，通过局内聊天通知所有玩家。");
 
         _harmony = new Harmony(Guid);
-        // PatchAll with a type applies only the Harmony attributes found in that class.
-        _harmony.PatchAll(typeof(ChatDisplayPatch));
-        _harmony.PatchAll(typeof(HelicopterPatches));
-        _harmony.PatchAll(typeof(FlightPatches));
+        // A class processor applies only the Harmony attributes found in that class.
+        _harmony.CreateClassProcessor(typeof(ChatDisplayPatch)).Patch();
+        _harmony.CreateClassProcessor(typeof(HelicopterPatches)).Patch();
+        _harmony.CreateClassProcessor(typeof(FlightPatches)).Patch();
 
         var flightObject = new GameObject("SimpleCommandSetFlight");
         // DontDestroyOnLoad keeps flight state and its physics hook alive across scene loads.
@@ -54,8 +54,8 @@ public sealed class Plugin : BaseUnityPlugin
         {
             Instance = null;
         }
-        // UnpatchSelf removes only patches made under this plugin's Harmony ID.
-        _harmony?.UnpatchSelf();
+        // UnpatchAll with this plugin's Harmony ID removes only the patches made under it.
+        _harmony?.UnpatchAll(_harmony.Id);
     }
 }
 
