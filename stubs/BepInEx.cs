@@ -9,19 +9,20 @@ namespace BepInEx
     using BepInEx.Logging;
 
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class BepInPlugin(string GUID, string Name, string Version) : Attribute
+    public sealed class BepInPlugin : Attribute
     {
-        public string GUID { get; } = GUID;
-        public string Name { get; } = Name;
-        public string Version { get; } = Version;
+        public BepInPlugin(string GUID, string Name, string Version) => this.Name = Name;
+        public string Name { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class BepInDependency(string DependencyGUID, BepInDependency.DependencyFlags Flags) : Attribute
+    public sealed class BepInDependency : Attribute
     {
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; } = DependencyGUID;
-        public DependencyFlags Flags { get; } = Flags;
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags)
+        {
+        }
+
+        public enum DependencyFlags { HardDependency = 1 }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour

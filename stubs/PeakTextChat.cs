@@ -16,7 +16,10 @@ public sealed class TextChatDisplay : MonoBehaviour
     private float fontSize = 20f;
     private Color offWhite = new(0.93f, 0.91f, 0.86f);
     private RectTransform chatLogViewportTransform = null!;
+    // Read by name by the plug-in; this display always draws with the UI, never IMGUI.
+#pragma warning disable CS0169
     private bool usingIMGUI;
+#pragma warning restore CS0169
     public bool isBlockingInput;
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -17,7 +17,7 @@ namespace Photon.Pun
 {
     using Photon.Realtime;
 
-    public enum RpcTarget { All, Others, MasterClient }
+    public enum RpcTarget { All }
 
     public static class PhotonNetwork
     {

@@ -34,7 +34,7 @@ namespace UnityEngine.UI
 
     public sealed class ContentSizeFitter : MonoBehaviour
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public enum FitMode { Unconstrained, PreferredSize }
         public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
     }

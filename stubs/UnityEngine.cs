@@ -49,7 +49,7 @@ public class Object
 }
 
 public enum FindObjectsInactive { Exclude, Include }
-public enum FindObjectsSortMode { None, InstanceID }
+public enum FindObjectsSortMode { None }
 
 public sealed class GameObject : Object
 {
@@ -250,11 +250,7 @@ public sealed class Texture2D : Object
 
 public sealed class Sprite : Object
 {
-    public Texture2D texture = null!;
-    public Rect rect;
-
-    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-        new() { texture = texture, rect = rect };
+    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new();
 }
 
 public static class RectTransformUtility
