@@ -220,9 +220,12 @@ public sealed class Room
     private static IEnumerable<Transform> Descendants(Transform root) =>
         Enumerable.Range(0, root.childCount).Select(root.GetChild).SelectMany(c => Descendants(c).Prepend(c));
 
+    /// <summary>The chat display's first descendant with this name, or null.</summary>
+    private Transform? Find(string name) => Descendants(Chat.transform).FirstOrDefault(t => t.gameObject.name == name);
+
     private IEnumerable<GameObject> MenuRows()
     {
-        var panel = Descendants(Chat.transform).FirstOrDefault(t => t.gameObject.name == "SimpleCommandSetMenu");
+        var panel = Find("SimpleCommandSetMenu");
         return panel == null || !panel.gameObject.activeSelf
             ? []
             : Descendants(panel).Select(t => t.gameObject).Where(go => go.name == "Row" && go.activeSelf);
@@ -245,13 +248,14 @@ public sealed class Room
         {
             var a = me.refs.afflictions;
             state["my statuses"] = $"[{string.Join(", ", a.statuses.Select(s => $"{s.Key} {s.Value:F2}"))}] afflictions [{string.Join(", ", a.afflictions)}] thorns {a.thorns}{(me.statusesLocked ? " locked" : "")}";
+            var gravity = string.Join("/", me.refs.ragdoll.partList.Select(p => p.Rig.useGravity));
             state["my flight"] = FlightService.IsActive
-                ? $"on, gravity {string.Join("/", me.refs.ragdoll.partList.Select(p => p.Rig.useGravity))}"
-                : $"off, gravity {string.Join("/", me.refs.ragdoll.partList.Select(p => p.Rig.useGravity))}, colliders {string.Join("/", me.refs.ragdoll.GetComponentsInChildren<Collider>(true).Select(c => c.enabled))}";
+                ? $"on, gravity {gravity}"
+                : $"off, gravity {gravity}, colliders {string.Join("/", me.refs.ragdoll.GetComponentsInChildren<Collider>(true).Select(c => c.enabled))}";
         }
         state["helicopter"] = $"{(Peak.summonedHelicopter ? "summoned" : "not summoned")}, sequence {(Sequence.gameObject.activeSelf ? "shown" : "hidden")}"
             + $"{(Sequence.endingGame ? ", game ending" : "")}, timer {(Sequence.timerHidden ? "hidden" : Sequence.timerSeconds.ToString())}, intercept {(HelicopterPatches.InterceptSummon ? "on" : "off")}";
-        var viewport = Descendants(Chat.transform).FirstOrDefault(t => t.gameObject.name == "Viewport") as RectTransform;
+        var viewport = Find("Viewport") as RectTransform;
         state["chat"] = $"{(Chat.isBlockingInput ? "open" : "closed")}, scrolled {0f - (viewport?.anchoredPosition.y ?? 0f) + 0f:F0}";
         var menu = new StringBuilder();
         foreach (var row in MenuRows())
@@ -259,7 +263,7 @@ public sealed class Room
             var selected = row.GetComponent<Image>().color.a > 0f;
             menu.Append(selected ? "\n  > " : "\n    ").Append(row.GetComponentsInChildren<TMP_Text>()[0].text);
         }
-        var title = Descendants(Chat.transform).FirstOrDefault(t => t.gameObject.name == "Title");
+        var title = Find("Title");
         state["menu"] = menu.Length == 0 ? "closed" : title!.GetComponent<TMP_Text>().text + menu;
         return state;
     }
@@ -267,23 +271,12 @@ public sealed class Room
     private string Changes()
     {
         var output = new StringBuilder();
-        var viewport = Descendants(Chat.transform).FirstOrDefault(t => t.gameObject.name == "Viewport");
-        for (; viewport != null && _lines < viewport.childCount; _lines++)
-        {
-            output.AppendLine("chat line: " + viewport.GetChild(_lines).GetComponent<TMP_Text>().text);
-        }
-        for (; _sent < TextChatManager.Sent.Count; _sent++)
-        {
-            output.AppendLine("sent to room: " + TextChatManager.Sent[_sent]);
-        }
-        for (; _rpcs < PhotonNetwork.SentRpcs.Count; _rpcs++)
-        {
-            output.AppendLine("rpc: " + PhotonNetwork.SentRpcs[_rpcs]);
-        }
-        for (; _kicks < PlayerHandler.Kicked.Count; _kicks++)
-        {
-            output.AppendLine("kicked: #" + PlayerHandler.Kicked[_kicks]);
-        }
+        var viewport = Find("Viewport");
+        var lines = viewport == null ? [] : Enumerable.Range(0, viewport.childCount).Select(i => viewport.GetChild(i).GetComponent<TMP_Text>().text).ToList();
+        AppendNew(output, "chat line: ", lines, ref _lines);
+        AppendNew(output, "sent to room: ", TextChatManager.Sent, ref _sent);
+        AppendNew(output, "rpc: ", PhotonNetwork.SentRpcs, ref _rpcs);
+        AppendNew(output, "kicked: #", PlayerHandler.Kicked, ref _kicks);
         var state = Snapshot();
         foreach (var (key, value) in state.Where(s => _state.GetValueOrDefault(s.Key) != s.Value))
         {
@@ -295,5 +288,14 @@ public sealed class Room
         }
         _state = state;
         return output.ToString();
+    }
+
+    /// <summary>Appends the entries after the first <paramref name="seen"/>, then counts them as seen.</summary>
+    private static void AppendNew<T>(StringBuilder output, string label, List<T> entries, ref int seen)
+    {
+        for (; seen < entries.Count; seen++)
+        {
+            output.AppendLine(label + entries[seen]);
+        }
     }
 }
