@@ -193,10 +193,11 @@ internal sealed class FlightService : MonoBehaviour
                 }
 
                 character.refs.ragdoll.HaltBodyVelocity(false);
-                if (_statusLockChanged)
-                {
-                    SetStatusLocked(character, _previousStatusLocked);
-                }
+            }
+
+            if (_statusLockChanged)
+            {
+                SetStatusLocked(character, _previousStatusLocked);
             }
         }
 

@@ -189,6 +189,16 @@ public class JobTests
         Assert.Empty(room.Players[0].refs.afflictions.afflictions);
         Assert.Contains("飞行已关闭。", room.Run("gone 0"));
         Assert.False(FlightService.IsActive);
+
+        // A lost ragdoll stops flight and still gives back the status lock.
+        room = Fresh();
+        Do(room, "key Up", "key Up", "key Tab", "key Tab", "key Esc");
+        var ragdoll = room.Players[0].refs.ragdoll;
+        room.Players[0].refs.ragdoll = null!;
+        Engine.Frame();
+        room.Players[0].refs.ragdoll = ragdoll;
+        Assert.False(FlightService.IsActive);
+        Assert.False(room.Players[0].statusesLocked);
     }
 
     [Fact]
