@@ -1192,16 +1192,16 @@ internal sealed class CommandMenu : MonoBehaviour
         // arrive stacked together.
         Vector3 target = local.Center + Vector3.up * 1f;
         int moved = 0;
-        foreach (Character target2 in PlayerHandler.GetAllPlayerCharacters())
+        foreach (Character player in PlayerHandler.GetAllPlayerCharacters())
         {
             // Dead, fully passed out and already warping characters are skipped and not counted,
             // so the notice reports only players who were actually sent.
-            if (target2 == null || target2.data == null || target2 == local || target2.data.dead || target2.data.fullyPassedOut || target2.warping)
+            if (player == null || player.data == null || player == local || player.data.dead || player.data.fullyPassedOut || player.warping)
             {
                 continue;
             }
 
-            Warp(target2, target);
+            Warp(player, target);
             moved++;
         }
 
