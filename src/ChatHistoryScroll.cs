@@ -92,7 +92,7 @@ namespace SimpleCommandSet
             Camera cam = canvas != null ? canvas.worldCamera : null;
             if (cam == null) cam = Camera.main;
             return RectTransformUtility.RectangleContainsScreenPoint(
-                _clip, (Vector2)Input.mousePosition, cam);
+                _clip, Input.mousePosition, cam);
         }
 
         // 消息列表总高度 - 可视区高度 = 最大偏移.

@@ -37,7 +37,7 @@ internal sealed class CommandMenu : MonoBehaviour
     /// Resolved once when the type loads; it stays null if Character has no WarpPlayer method, and
     /// WarpSelf checks for that before invoking it.
     /// </summary>
-    private static readonly MethodInfo WarpPlayerMethod = AccessTools.Method(typeof(Character), "WarpPlayer", null, null);
+    private static readonly MethodInfo WarpPlayerMethod = AccessTools.Method(typeof(Character), "WarpPlayer");
     internal static CommandMenu Instance => _instance;
 
     private TextChatDisplay _display;
@@ -110,7 +110,7 @@ internal sealed class CommandMenu : MonoBehaviour
         }
         catch (Exception ex)
         {
-            Plugin.Log.LogError("简单指令集读取 PeakTextChat 字段失败: " + (ex?.ToString()));
+            Plugin.Log.LogError("简单指令集读取 PeakTextChat 字段失败: " + ex);
             return;
         }
 
@@ -1519,7 +1519,7 @@ internal sealed class CommandMenu : MonoBehaviour
         }
         catch (Exception ex)
         {
-            Plugin.Log.LogError("简单指令集输出消息失败: " + (ex?.ToString()));
+            Plugin.Log.LogError("简单指令集输出消息失败: " + ex);
         }
     }
 }
